@@ -640,10 +640,11 @@ namespace HandToHandMod
             var takenStack = fromSlot.TakeOut(transferAmount);
 
             // If the receiver cannot take the stack, the taken items are put back into the
-            // sender's slot and the transfer counts as failed.
+            // sender's slot, onto what stayed there, and the transfer counts as failed.
             if (!targetPlayer.InventoryManager.TryGiveItemstack(takenStack, false))
             {
-                fromSlot.Itemstack = takenStack;
+                if (fromSlot.Empty) fromSlot.Itemstack = takenStack;
+                else fromSlot.Itemstack.StackSize += takenStack.StackSize;
                 fromSlot.MarkDirty();
                 return false;
             }
