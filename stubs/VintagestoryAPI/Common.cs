@@ -91,10 +91,9 @@ namespace Vintagestory.API.Common
                 .ToList();
             if (slots.Sum(s => MaxStackSize - s.StackSize) < itemstack.StackSize) return false;
 
-            foreach (var slot in slots)
+            foreach (var slot in slots.TakeWhile(_ => itemstack.StackSize > 0))
             {
                 var moved = Math.Min(MaxStackSize - slot.StackSize, itemstack.StackSize);
-                if (moved == 0) break;
                 if (slot.Empty) slot.Itemstack = new ItemStack(itemstack.Code, moved);
                 else slot.Itemstack.StackSize += moved;
                 itemstack.StackSize -= moved;
