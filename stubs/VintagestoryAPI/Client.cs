@@ -41,12 +41,13 @@ namespace Vintagestory.API.Client
     {
         public ClientInput Input { get; } = new ClientInput();
         public ClientNetwork Network { get; }
-        public ClientEvents Event { get; } = new ClientEvents();
+        public ClientEvents Event { get; }
         public ClientWorld World { get; }
 
         public ClientApi(Game game, ServerPlayer player)
         {
             Network = new ClientNetwork(game, player);
+            Event = new ClientEvents(game);
             World = new ClientWorld(game, player);
         }
     }
@@ -146,23 +147,30 @@ namespace Vintagestory.API.Client
             public long Last;
         }
 
+        private readonly Game game;
         private readonly List<Timer> timers = new List<Timer>();
-        private long now;
+
+        internal ClientEvents(Game game)
+        {
+            this.game = game;
+        }
 
         public void RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0)
         {
+            var now = game.ElapsedMilliseconds;
             timers.Add(new Timer { Handler = onGameTick, Interval = millisecondInterval, Due = now + initialDelayOffsetMs + millisecondInterval, Last = now });
         }
 
         public void RegisterCallback(Action<float> onDelayed, int millisecondDelay)
         {
+            var now = game.ElapsedMilliseconds;
             timers.Add(new Timer { Handler = onDelayed, Due = now + millisecondDelay, Last = now });
         }
 
         /// <summary>A timer registered during a frame fires in a later frame at the earliest.</summary>
-        internal void Tick(long elapsedMilliseconds)
+        internal void Tick()
         {
-            now = elapsedMilliseconds;
+            var now = game.ElapsedMilliseconds;
             foreach (var timer in timers.Where(t => t.Due <= now).ToList())
             {
                 if (timer.Interval > 0) timer.Due = now + timer.Interval;

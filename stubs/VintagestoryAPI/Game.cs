@@ -56,7 +56,7 @@ namespace GameStandIn
         public ServerPlayer Player(string name) => Players.FirstOrDefault(p => p.PlayerName == name)
             ?? throw new KeyNotFoundException(name + " is not online");
 
-        public ICoreClientAPI Client(string name) => clients.TryGetValue(name, out var client) ? client
+        public ClientApi Client(string name) => clients.TryGetValue(name, out var client) ? client
             : throw new KeyNotFoundException(name + " is not online");
 
         public void Move(string name, double x, double z)
@@ -81,9 +81,9 @@ namespace GameStandIn
             return Player(name).InventoryManager.TryGiveItemstack(new ItemStack(item, count), true);
         }
 
-        public void KeyDown(string name, GlKeys key) => ((ClientApi)Client(name)).Input.Key(key, true);
+        public void KeyDown(string name, GlKeys key) => Client(name).Input.Key(key, true);
 
-        public void KeyUp(string name, GlKeys key) => ((ClientApi)Client(name)).Input.Key(key, false);
+        public void KeyUp(string name, GlKeys key) => Client(name).Input.Key(key, false);
 
         /// <summary>Runs the clock in frames: what was sent before a frame arrives in it, then the
         /// clients' timers that are due fire.</summary>
@@ -95,7 +95,7 @@ namespace GameStandIn
                 var arriving = inFlight;
                 inFlight = new List<Action>();
                 arriving.ForEach(arrive => arrive());
-                foreach (var client in clients.Values.ToList()) client.Event.Tick(ElapsedMilliseconds);
+                foreach (var client in clients.Values.ToList()) client.Event.Tick();
             }
         }
 
