@@ -307,12 +307,11 @@ namespace HandToHandMod
             {
                 if (retries > 0)
                 {
-                    bool rememberedState = isHoldingR;
                     capi.Event.RegisterCallback((dtCallback) =>
                     {
                         AttemptStartOrStopAnimationFromBroadcast(
                             playerUID,
-                            rememberedState,
+                            isHoldingR,
                             retries - 1
                         );
                     }, 0);
