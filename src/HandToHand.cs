@@ -434,11 +434,11 @@ namespace HandToHandMod
                     .OfType<IServerPlayer>()
                     .FirstOrDefault(p => p.PlayerUID == targetUID);
 
-                bool senderHoldingR = serverPlayersHoldingR.TryGetValue(senderUID, out bool sHR) && sHR;
+                bool senderHoldingR = serverPlayersHoldingR.TryGetValue(senderUID, out bool senderHolds) && senderHolds;
                 // An offline target always counts as not holding R.
                 bool targetHoldingR = targetPlayer != null 
-                    && serverPlayersHoldingR.TryGetValue(targetUID, out bool tHR)
-                    && tHR;
+                    && serverPlayersHoldingR.TryGetValue(targetUID, out bool targetHolds)
+                    && targetHolds;
 
                 // Pair-level cooldown
                 long nowMs = serverApi.World.ElapsedMilliseconds;
